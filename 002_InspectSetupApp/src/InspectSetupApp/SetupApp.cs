@@ -8,6 +8,8 @@ using System.Globalization;
 using System.Threading;
 using ManagedSetupUI;
 
+[assembly: BootstrapperApplication(typeof(InspectSetupApp.SetupApp))]
+
 namespace InspectSetupApp
 {
     public class SetupApp : ManagedSetupAppBase
@@ -77,7 +79,7 @@ namespace InspectSetupApp
             Engine.Log(LogLevel.Error, message);
 
             //If we fail to run the setup app we should fail and not continue.
-            if (Event.RunSetupApp == setupAppEvent)
+            if (Event.EventStartup == setupAppEvent)
             {
                 //Since we don't know the state of execution ignore the result that was passed in.
                 //Instead throw the original exception.
@@ -86,7 +88,7 @@ namespace InspectSetupApp
 
             //If shutting the system down notify BURN using the recommended approach. That is do not change the result.
             //We don't want to abort the BURN install if the exception occurred on shutdown.
-            if (Event.SystemShutdown == setupAppEvent)
+            if (Event.EventSystemShutdown == setupAppEvent)
             {
                 Engine.Log(LogLevel.Error, "Using the recommended system shutdown result and ignoring exception");
                 return;
