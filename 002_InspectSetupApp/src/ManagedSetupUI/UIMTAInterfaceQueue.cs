@@ -20,7 +20,7 @@ namespace ManagedSetupUI
         /// <summary>
         /// Runs the updates on the thread of this control
         /// </summary>
-        public void Attach(Control uiThreadControl)
+        internal void Attach(Control uiThreadControl)
         {
             m_uiThreadControl = uiThreadControl;
         }
