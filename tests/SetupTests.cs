@@ -151,6 +151,11 @@ namespace Tests
             string[] shown = new[] { window.Text }.Concat(window.Controls.Cast<Control>().Select(control => control is ProgressBar ? ((ProgressBar)control).Value.ToString() : control.Text)).ToArray();
             Assert.Equal(new[] { "JAWS Inspect", "Setup failed: 0x80070643", "40", "Northwind Access" }, shown);
             Assert.Single(logging.Errors);
+
+            // The user closes the window while the engine still reports
+            window.Invoke((MethodInvoker)window.Close);
+            setupUI.SetComplete(0);
+            Assert.Equal(2, logging.Errors.Count);
         }
 
         [Fact]

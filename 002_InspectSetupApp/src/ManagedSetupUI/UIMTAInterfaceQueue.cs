@@ -26,21 +26,28 @@ namespace ManagedSetupUI
         }
 
         /// <summary>
-        /// Queues an update; one that fails is logged and the later ones still run
+        /// Queues an update; one that fails, or can't be queued as the window is closed, is logged and the later ones still run
         /// </summary>
         public void Enqueue(Action update)
         {
-            m_uiThreadControl.BeginInvoke((MethodInvoker)delegate
+            try
             {
-                try
+                m_uiThreadControl.BeginInvoke((MethodInvoker)delegate
                 {
-                    update();
-                }
-                catch (Exception exception)
-                {
-                    m_standardLogging.LogError(string.Format("Setup window update failed: {0}", exception.Message));
-                }
-            });
+                    try
+                    {
+                        update();
+                    }
+                    catch (Exception exception)
+                    {
+                        m_standardLogging.LogError(string.Format("Setup window update failed: {0}", exception.Message));
+                    }
+                });
+            }
+            catch (InvalidOperationException exception)
+            {
+                m_standardLogging.LogError(string.Format("Setup window update failed: {0}", exception.Message));
+            }
         }
     }
 }
