@@ -1,6 +1,5 @@
 using Microsoft.Tools.WindowsInstallerXml.Bootstrapper;
 using System;
-using System.Globalization;
 using System.Linq;
 using System.Runtime.InteropServices;
 using System.Text;
@@ -283,7 +282,6 @@ namespace ManagedSetupSupport
         private void ConvertStringToNativeIntPtr(string dotNETString, ref IntPtr nativeStringBuffer, ref int pcchValue)
         {
 
-            StringInfo si = new StringInfo(dotNETString);
             int length = dotNETString.Length + 1; // +1 for ending null
 
             if (nativeStringBuffer == IntPtr.Zero)
@@ -304,7 +302,6 @@ namespace ManagedSetupSupport
 
         private void ConvertStringToNativeStringBuilder(string dotNetString, ref StringBuilder stringBuilder, ref int pcchValue)
         {
-            StringInfo si = new StringInfo(dotNetString);
             int length = dotNetString.Length+1; // +1 for ending null
 
             if (stringBuilder == null)

@@ -60,8 +60,6 @@ namespace ManagedSetupSupport
             {
                 CloseSplashScreen();
 
-                EventWaitHandle waitHandle = new EventWaitHandle(false, EventResetMode.AutoReset);
-
                 Exception systemShutdownException = null;
 
                 Thread systemShutdownThread = new Thread((delegate()
